@@ -265,6 +265,8 @@ namespace Configurator
                     case Protocol.ModbusRTU:
                         this._comm = new ModbusRTUCommunication(deviceType, portname, baud, parity, databits, stopbits, address, timeout);
                         break;
+                    default:
+                        throw new NotSupportedException($"Протокол {protocol} не работает через последовательный порт");
                 }
                 return true;
             }
