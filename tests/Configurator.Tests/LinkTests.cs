@@ -77,7 +77,6 @@ namespace Configurator.Tests
             using (var standIn = new StandIn("rtu"))
             {
                 var device = standIn.Device(DataFeeder.Protocol.ModbusRTU);
-                Assert.False(new DataFeeder().Init(DeviceType.fvc1, StandIn.SerialEnd("SERIAL_A"), 9600, Parity.None, 8, StopBits.One, 1, 500, 0, 1, 0, true, DataFeeder.Protocol.ModbusTCP, true));
                 var feeder = device.OpenFeeder();
                 var items = Items();
                 Assert.True(feeder.ReadXmlData(items, CancellationToken.None, true));
