@@ -79,7 +79,7 @@ namespace Configurator.Tests
             return feeder;
         }
 
-        private static XmlElement[] Items(string items)
+        internal static XmlElement[] Items(string items)
         {
             var doc = new XmlDocument();
             doc.LoadXml("<parameters>" + items + "</parameters>");

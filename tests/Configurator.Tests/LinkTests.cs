@@ -14,18 +14,11 @@ namespace Configurator.Tests
 
         public void Dispose() => _messages.Dispose();
 
-        private static XmlElement[] Items() => Items(@"
+        private static XmlElement[] Items() => DataFeederTests.Items(@"
             <item number='1-23' type='uint16' dec='1239' mul='0.1' />
             <item number='3-03' type='uint32' dec='3039' mul='0.001' />
             <item number='4-12' type='int16' dec='4129' />
             <item number='15-43' type='VisStr[20]' dec='15429' modify='НЕТ' />");
-
-        private static XmlElement[] Items(string items)
-        {
-            var doc = new XmlDocument();
-            doc.LoadXml("<parameters>" + items + "</parameters>");
-            return doc.SelectNodes("//item").Cast<XmlElement>().ToArray();
-        }
 
         private static string[] Values(XmlElement[] items, string setup) => items.Select(i => i.GetAttribute(setup)).ToArray();
 
@@ -108,7 +101,7 @@ namespace Configurator.Tests
             {
                 var device = standIn.Device(DataFeeder.Protocol.ModbusTCP);
                 var feeder = device.OpenFeeder();
-                Assert.False(feeder.WriteXmlData(Items("<item number='9-99' type='uint16' dec='9999' read='1' />"), CancellationToken.None));
+                Assert.False(feeder.WriteXmlData(DataFeederTests.Items("<item number='9-99' type='uint16' dec='9999' read='1' />"), CancellationToken.None));
                 device.CloseFeeder(feeder);
                 Assert.Contains("Ошибка записи: нет такого регистра", Assert.Single(_messages.Texts));
             }
@@ -144,7 +137,7 @@ namespace Configurator.Tests
                 Assert.True(feeder.Init(StandIn.SerialEnd("SERIAL_A"), 9600, Parity.None, 8, StopBits.One, 1, 500, 0, 1, 0, true));
                 feeder.WriteCommandWord(0x047C, 8192);
                 Assert.Equal(0x0800, feeder.ReadStatusWord());
-                Assert.False(feeder.WriteXmlData(Items("<item number='9-99' type='uint16' dec='9999' read='1' />"), CancellationToken.None));
+                Assert.False(feeder.WriteXmlData(DataFeederTests.Items("<item number='9-99' type='uint16' dec='9999' read='1' />"), CancellationToken.None));
                 feeder.Uninit();
                 Assert.Contains("Ошибка записи: нет такого параметра", Assert.Single(_messages.Texts));
             }
