@@ -486,7 +486,7 @@ namespace Configurator
                 {
                     // The value goes into each matching element's "mul" attribute, so it stays in
                     // the XML after the scan.
-                    string mul1_m01 = Vfd1FrequencyScale.Multiplier(ReadUInt16(0xF01A));
+                    string mul1_m01 = Vfd1FrequencyScale.Multiplier(ReadUInt16(Vfd1FrequencyScale.DecimalsRegister));
                     foreach (XmlElement e in list)
                         if (Vfd1FrequencyScale.AppliesTo(e.GetAttribute("hex")))
                             e.SetAttribute("mul", mul1_m01);
@@ -834,7 +834,7 @@ namespace Configurator
                 // См. ReadXmlData: коэффициент берём из паспорта, а не из XML.
                 if (deviceType == DeviceType.VFD1_m01)
                 {
-                    string mul1_m01 = Vfd1FrequencyScale.Multiplier(ReadUInt16(0xF01A));
+                    string mul1_m01 = Vfd1FrequencyScale.Multiplier(ReadUInt16(Vfd1FrequencyScale.DecimalsRegister));
                     foreach (XmlElement e in list)
                         if (Vfd1FrequencyScale.AppliesTo(e.GetAttribute("hex")))
                             e.SetAttribute("mul", mul1_m01);
