@@ -519,7 +519,6 @@ namespace Configurator
 
                             string type = element.GetAttribute("type");
                             ushort adr = ushort.Parse(element.GetAttribute("dec"));
-                            string reg = element.GetAttribute("reg");
                             string regidxStr = element.GetAttribute("regidx");
 
                             token.ThrowIfCancellationRequested();
@@ -568,9 +567,8 @@ namespace Configurator
                             double fmultiplyer = Convert.ToDouble(multiplyer, NumberFormatInfo.InvariantInfo);
                             if (fmultiplyer != 1)
                             {
-                                double tmp = Convert.ToDouble(element.GetAttribute(strAtribName), NumberFormatInfo.InvariantInfo);
-                                tmp = tmp * fmultiplyer;
-                                element.SetAttribute(strAtribName, tmp.ToString(CultureInfo.InvariantCulture));
+                                double value = Convert.ToDouble(element.GetAttribute(strAtribName), NumberFormatInfo.InvariantInfo) * fmultiplyer;
+                                element.SetAttribute(strAtribName, value.ToString(CultureInfo.InvariantCulture));
                             }
 
                             Thread.Sleep(pauseTime);
@@ -668,8 +666,7 @@ namespace Configurator
         {
             this.WriteWithRetry(() =>
             {
-                var tmp = UpdateAddress(addr);
-                this._comm.WriteUInt16(enableWriteSetupNumber ? addr : tmp, index, value);
+                this._comm.WriteUInt16(enableWriteSetupNumber ? addr : UpdateAddress(addr), index, value);
             });
         }
 
@@ -677,8 +674,7 @@ namespace Configurator
         {
             this.WriteWithRetry(() =>
             {
-                var tmp = UpdateAddress(addr);
-                this._comm.WriteUInt32(enableWriteSetupNumber ? addr : tmp, index, value);
+                this._comm.WriteUInt32(enableWriteSetupNumber ? addr : UpdateAddress(addr), index, value);
             });
         }
 
@@ -686,8 +682,7 @@ namespace Configurator
         {
             this.WriteWithRetry(() =>
             {
-                var tmp = UpdateAddress(addr);
-                this._comm.WriteInt16(enableWriteSetupNumber ? addr : tmp, index, value);
+                this._comm.WriteInt16(enableWriteSetupNumber ? addr : UpdateAddress(addr), index, value);
             });
         }
 
@@ -695,8 +690,7 @@ namespace Configurator
         {
             this.WriteWithRetry(() =>
             {
-                var tmp = UpdateAddress(addr);
-                this._comm.WriteInt32(enableWriteSetupNumber ? addr : tmp, index, value);
+                this._comm.WriteInt32(enableWriteSetupNumber ? addr : UpdateAddress(addr), index, value);
             });
         }
 
@@ -898,7 +892,6 @@ namespace Configurator
                                         val /= mul;
                                     }
 
-                                    wElement.GetAttribute("reg");
                                     string regidx = wElement.GetAttribute("regidx");
 
                                     token.ThrowIfCancellationRequested();
@@ -936,13 +929,10 @@ namespace Configurator
                                         WriteInt32(adr, Convert.ToInt32(regVal), index);
                                     }
 
-                                    byte ind;
-                                    byte.TryParse(regidx, out ind);
-
                                     // Runs after every written parameter, with the same address
                                     // and index, and is cancelled by the token.
                                     if (action != null)
-                                        action.Do(adr, ind).Wait(token);
+                                        action.Do(adr, index).Wait(token);
                                 }
                             }
 
