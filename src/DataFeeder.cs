@@ -552,9 +552,9 @@ namespace Configurator
                                 if (parts.Length >= 2)
                                 {
                                     // Преобразуем строку в целое число, если возможно
-                                    if (int.TryParse(parts[1], out int additionalLength))
+                                    if (int.TryParse(parts[1], out int length))
                                     {
-                                        element.SetAttribute(strAtribName, ReadString(adr, regidx, additionalLength));
+                                        element.SetAttribute(strAtribName, ReadString(adr, regidx, length));
                                     }
                                 }
                             }

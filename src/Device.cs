@@ -262,11 +262,11 @@ namespace Configurator
                 // change while DataFeeder.InBackground is set, and only after both property
                 // notifications have been raised. Losing the link in the foreground raises no
                 // event.
-                var wasOnline = isOnline && !value && DataFeeder.InBackground;
+                var lostInBackground = isOnline && !value && DataFeeder.InBackground;
                 isOnline = value;
                 OnPropertyChanged(nameof(IsOnline));
                 OnPropertyChanged(nameof(ConnectionSummary));
-                if (wasOnline)
+                if (lostInBackground)
                     LinkLost?.Invoke(this);
             }
         }
