@@ -23,9 +23,9 @@ namespace Configurator
         public static Port getPort(string name)
         {
             for (int i = 0; i < Program.ports.Count; i++)
-                if (String.Compare(Configurator.Program.ports[i].portname, name, ignoreCase: true) == 0)
+                if (String.Compare(Program.ports[i].portname, name, ignoreCase: true) == 0)
                 {
-                    return Configurator.Program.ports[i];
+                    return Program.ports[i];
                 }
             return null;
         }
